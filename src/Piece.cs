@@ -41,4 +41,17 @@ namespace Ralnolia
         /// </summary>
         public System.Collections.Generic.IList<RosterRow> Rows;
     }
+
+    // What ExportJob.Build wrote: the job folder, the canvases and their total length, the dpi
+    // used, how many print files were written, and what to tell the user.
+    internal sealed class ExportResult
+    {
+        public string Folder;
+        public int Canvases;
+        public double TotalLength;           // inches, all canvases
+        public int Dpi;
+        public int Files;                    // print files written
+        public readonly List<string> Warnings = new List<string>();
+        public readonly List<string> Errors = new List<string>();
+    }
 }

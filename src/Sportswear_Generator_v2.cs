@@ -15,7 +15,6 @@ namespace Ralnolia
     // DATA MODELS
     // ─────────────────────────────────────────────────────────────────
 
-    enum PieceKind { Body, Shorts, Sleeves }
     /// <summary>
     /// Neutral is listed first, so default(Tone) is Neutral.
     /// </summary>

@@ -1,0 +1,7 @@
+namespace Corel.Interop.VGCore;
+
+public interface Document : IVGDocument
+{
+	Page ActivePage { get; }
+	Layer ActiveLayer { get; }
+}

@@ -1,0 +1,6 @@
+namespace Corel.Interop.VGCore;
+
+public interface ExportFilter
+{
+	void Finish();
+}

@@ -1,0 +1,9 @@
+namespace Corel.Interop.VGCore;
+
+public interface Outline
+{
+	cdrOutlineType Type { get; }
+	double Width { get; }
+	void SetNoOutline();
+	void CopyAssign(Outline Source);
+}

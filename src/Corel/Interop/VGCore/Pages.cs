@@ -1,0 +1,7 @@
+namespace Corel.Interop.VGCore;
+
+public interface Pages
+{
+	Page this[int Index] { get; }
+	int Count { get; }
+}

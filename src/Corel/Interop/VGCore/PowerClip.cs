@@ -1,0 +1,7 @@
+namespace Corel.Interop.VGCore;
+
+public interface PowerClip
+{
+	Shapes Shapes { get; }
+	ShapeRange ExtractShapes();
+}

@@ -1,0 +1,8 @@
+namespace Corel.Interop.VGCore;
+
+public interface Shapes
+{
+	Shape this[int Index] { get; }
+	int Count { get; }
+	ShapeRange All();
+}

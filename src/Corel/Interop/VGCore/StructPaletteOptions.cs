@@ -1,0 +1,5 @@
+namespace Corel.Interop.VGCore;
+
+public interface StructPaletteOptions
+{
+}

@@ -1,0 +1,6 @@
+namespace Corel.Interop.VGCore;
+
+public interface SubPath
+{
+	Nodes Nodes { get; }
+}

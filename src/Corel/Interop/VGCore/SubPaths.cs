@@ -1,0 +1,7 @@
+namespace Corel.Interop.VGCore;
+
+public interface SubPaths
+{
+	SubPath this[int Index] { get; }
+	int Count { get; }
+}

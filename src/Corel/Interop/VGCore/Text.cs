@@ -1,0 +1,7 @@
+namespace Corel.Interop.VGCore;
+
+public interface Text
+{
+	cdrTextType Type { get; }
+	TextRange Story { get; }
+}

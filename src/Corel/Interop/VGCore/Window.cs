@@ -1,0 +1,6 @@
+namespace Corel.Interop.VGCore;
+
+public interface Window
+{
+	void Refresh();
+}
