@@ -182,7 +182,8 @@ namespace Ralnolia
     // The account server.
     internal static class RalnoliaApi
     {
-        public const string BaseUrl = "https://app.addin.example";
+        // RALNOLIA_SERVER, when set, points the add-in at another server (such as a stand-in).
+        public static readonly string BaseUrl = Environment.GetEnvironmentVariable("RALNOLIA_SERVER") ?? "https://app.addin.example";
 
         public static string Version
         {

@@ -29,7 +29,9 @@ namespace Ralnolia
     // Check, download and install a new version.
     internal static class Updater
     {
-        private const string ZipUrl = "https://app.ralnolia.example/downloads/ralnolia-setup.zip";
+        // RALNOLIA_SERVER, when set, takes the place of the update server.
+        private static readonly string Server = Environment.GetEnvironmentVariable("RALNOLIA_SERVER") ?? "https://app.ralnolia.example";
+        private static readonly string ZipUrl = Server + "/downloads/ralnolia-setup.zip";
         /// <summary>
         /// 80 MiB is 83,886,080 bytes. This limit applies to both the announced size and the bytes
         /// actually received.
@@ -65,7 +67,7 @@ namespace Ralnolia
                 {
                     using (var http = NewClient(60))
                     {
-                        var r = http.GetAsync("https://app.ralnolia.example/api/ralnolia/update")
+                        var r = http.GetAsync(Server + "/api/ralnolia/update")
                             .GetAwaiter().GetResult();
                         var code = (int)r.StatusCode;
                         if (code >= 500 && attempt < 2) continue;   // server error: one retry
