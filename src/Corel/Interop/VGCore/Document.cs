@@ -2,6 +2,4 @@ namespace Corel.Interop.VGCore;
 
 public interface Document : IVGDocument
 {
-	Page ActivePage { get; }
-	Layer ActiveLayer { get; }
 }

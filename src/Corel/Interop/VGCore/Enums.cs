@@ -58,7 +58,8 @@ public enum cdrFillType
 
 public enum cdrOutlineType
 {
-	cdrNoOutline
+	cdrNoOutline,
+	cdrOutline
 }
 
 public enum cdrTriState
@@ -82,7 +83,8 @@ public enum cdrAlignment
 
 public enum cdrTextType
 {
-	cdrArtisticText
+	cdrArtisticText,
+	cdrParagraphText
 }
 
 public enum pdfExportRange

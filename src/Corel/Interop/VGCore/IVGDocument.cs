@@ -6,12 +6,11 @@ using System.Runtime.InteropServices;
 namespace Corel.Interop.VGCore;
 
 /// <summary>
-/// An embedded interop interface for a document. The Guid and each DispId must match the
+/// An interop interface for a document. The Guid and each DispId must match the
 /// application's type library for calls to reach the right member.
 /// </summary>
 [ComImport]
 [DefaultMember("Name")]
-[TypeIdentifier]
 [Guid("B0580024-9AA4-44FD-9547-4F91EB757AC4")]
 public interface IVGDocument
 {

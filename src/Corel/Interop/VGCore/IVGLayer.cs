@@ -5,11 +5,10 @@ using System.Runtime.InteropServices;
 namespace Corel.Interop.VGCore;
 
 /// <summary>
-/// An embedded interop interface for a layer. The Guid and DispIds must match the application's
+/// An interop interface for a layer. The Guid and DispIds must match the application's
 /// type library.
 /// </summary>
 [ComImport]
-[TypeIdentifier]
 [Guid("B0580040-9AA4-44FD-9547-4F91EB757AC4")]
 public interface IVGLayer
 {
