@@ -21,7 +21,7 @@ namespace CorelDraw
         internal CorelText TextBody;
         internal bool Closed = true;
         internal List<CorelShape> Children = new List<CorelShape>();    // a group's shapes
-        internal List<CorelShape> Contents = new List<CorelShape>();    // PowerClip contents, front first
+        public List<CorelShape> Contents = new List<CorelShape>();    // PowerClip contents, front first
         public List<Effect> EffectList = new List<Effect>();
 
         private CorelLayer layer;                       // set on a layer's top-level shapes
@@ -171,7 +171,7 @@ namespace CorelDraw
             foreach (CorelShape s in Children.Concat(Contents)) s.List(sb, depth + 1);
         }
 
-        internal CorelLayer OnLayer { get { return layer ?? up.OnLayer; } }
+        public CorelLayer OnLayer { get { return layer ?? up.OnLayer; } }
 
         // ---- Shape
 
