@@ -60,6 +60,18 @@ public class ServerTests : IDisposable
         Assert.Equal(401, Assert.Throws<ApiException>(() => RalnoliaApi.ApproveExport(S, "r", 3, "job")).Status);
     }
 
+    [Fact]
+    public void PreviewLayoutPlacesThePiecesOfTheOpenDesign()
+    {
+        RosterResult roster = RosterReader.Read("NAME\tNUMBER\tSIZE\nANA\t7\tM\nBEN\t8\t2XL\nCAL\t9\tS\n");
+        LayoutResult r = LayoutPlan.Pieces(DesignTests.Master(), roster.Rows, sleeves: true, shorts: true);
+        LayoutPlan.Plan(S, r, new ShopSettings { Width = 24, Length = 16 }, 0.35, true);
+
+        Assert.Equal(5, r.Pieces.Count);
+        Assert.True(r.CanvasLength.Count >= 2);
+        Assert.All(r.Pieces, p => Assert.True(p.Canvas >= 1 && p.Canvas <= r.CanvasLength.Count && p.X + p.W <= 24 && p.Y + p.H <= r.CanvasLength[p.Canvas - 1] + 1e-6));
+    }
+
     static LayoutResult Pieces(params double[] sides)
     {
         LayoutResult r = new LayoutResult();
