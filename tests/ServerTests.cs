@@ -55,9 +55,11 @@ public class ServerTests : IDisposable
     }
 
     [Fact]
-    public void ExportIsNotApproved()
+    public void LicenceAndExportAreRefused()
     {
+        Assert.Equal(401, Assert.Throws<ApiException>(() => RalnoliaApi.GetLicense(S)).Status);
         Assert.Equal(401, Assert.Throws<ApiException>(() => RalnoliaApi.ApproveExport(S, "r", 3, "job")).Status);
+        Assert.Equal(401, Assert.Throws<ApiException>(() => RalnoliaApi.FinishExport(S, "x", 3)).Status);
     }
 
     [Fact]
