@@ -304,19 +304,21 @@ namespace Ralnolia
             // NO NAME: no name line at all, the number on the body front
             if (row.NoName)
             {
-                FillText(sr, 0, "", false, settings);
-                FillText(sr, 2, kind == PieceKind.Shorts ? (row.EffectiveShortsNumber ?? "") : number, false, settings);
+                var rest = sr;
                 if (kind == PieceKind.Body)
                 {
                     var pcs = SplitRange(sr);
                     if (pcs != null && pcs.Count == 2)
                     {
                         int bi = BackIndex(pcs, settings);
-                        // The number was first written to both pieces. Here the front piece is
-                        // given the front number instead.
+                        // Told apart while the name and number lines are still there: the front
+                        // piece is given the front number, the back the number below.
                         FillText(pcs[1 - bi], 2, row.EffectiveFrontNumber ?? "", false, settings);
+                        rest = pcs[bi];
                     }
                 }
+                FillText(sr, 0, "", false, settings);
+                FillText(rest, 2, kind == PieceKind.Shorts ? (row.EffectiveShortsNumber ?? "") : number, false, settings);
                 return 0;
             }
 
