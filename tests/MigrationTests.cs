@@ -38,7 +38,9 @@ public class MigrationTests
         Clip(back, (CorelShape)final.CreateRectangle2(15, 3, 8, 8));
         foreach (double y in new[] { 2.0, 8.0 })
             Clip((CorelShape)final.CreateRectangle2(26, y, 6, 4), (CorelShape)final.CreateRectangle2(26.5, y + 0.5, 5, 3));
-        ((CorelShape)final.CreateRectangle2(4, 9, 1.5, 1)).Name = "Logo";
+        CorelShape logo = final.CreateEllipse(4, 9, 1.5, 1);
+        logo.Name = "Logo";
+        logo.AddEffect(cdrEffectType.cdrDropShadow, cdrShapeType.cdrDropShadowGroupShape);
         final.CreateArtisticText(17, 11, "NAME", 1).Name = "NAME";
         final.CreateArtisticText(17, 6, "##", 3).Name = "NUMBER";
         final.CreateArtisticText(19, 3, "SIZE: M", 0.3);
@@ -76,7 +78,7 @@ public class MigrationTests
         MigPlan plan = LayoutMigration.Plan(Kit(out sizes), "FINAL", 5);
 
         Assert.Empty(plan.Problems);
-        Assert.Equal("FINAL: 4 piece(s) — Sleeve 1, Sleeve 2, Back (+3), Front (+1). 1 element(s) on no piece will be left out.",
+        Assert.Equal("FINAL: 4 piece(s) — Sleeve 1, Sleeve 2, Back (+3), Front (+2). 1 element(s) on no piece will be left out.",
             LayoutMigration.Describe(plan));
         Assert.Equal(new[] { "S", "M", "2XL", "3XL" }, plan.Sizes.Select(s => s.Label));
         foreach (MigSize size in plan.Sizes)
@@ -103,7 +105,8 @@ public class MigrationTests
         Assert.True(m[0].Fill.UniformColor.IsSame(Red));
         Assert.Equal(0.02, m[0].Outline.Width);
         Assert.Equal(new[] { "HEM", "KR>" }, m[0].Contents.Select(s => s.Name));
-        Assert.Equal(new[] { "KR>Logo", "KR>NAME", "KR>NUMBER" }, Marked(m).Select(s => s.Name).OrderBy(n => n));
+        Assert.Equal(new[] { "KR>", "KR>Logo", "KR>NAME", "KR>NUMBER" }, Marked(m).Select(s => s.Name).OrderBy(n => n));
+        Assert.Equal(cdrShapeType.cdrDropShadowGroupShape, Marked(m).Single(s => s.Name == "KR>").Type);
         Assert.DoesNotContain(m[0].OnLayer.Items, s => s.Name == "NUMBER");
         Assert.Equal("4 matched; 1 size label(s) left out; 1 old name/number text(s) replaced; 1 own item(s) inside the piece kept on top",
             LayoutMigration.DescribeSize(plan.Sizes[1]));
@@ -119,7 +122,7 @@ public class MigrationTests
 
         LayoutMigration.Run(app, LayoutMigration.Plan(app, "FINAL", 5));
         Assert.Equal(new[] { "HEM", "KR>" }, m[0].Contents.Select(s => s.Name));
-        Assert.Equal(3, Marked(m).Count);
+        Assert.Equal(4, Marked(m).Count);
     }
 
     static void Piece(CorelDocument doc, string page, bool art)

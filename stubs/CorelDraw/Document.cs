@@ -235,6 +235,7 @@ namespace CorelDraw
             CorelApplication app = Owner.Doc.App;
             CorelShapeRange pasted = new CorelShapeRange(app);
             for (int i = app.Clipboard.Count - 1; i >= 0; i--) pasted.Items.Insert(0, Add(app.Clipboard[i].Clone()));
+            CorelShape.Relink(app.Clipboard, pasted.Items);
             app.ActiveSelectionRange = pasted;
             return pasted.Items.FirstOrDefault();
         }

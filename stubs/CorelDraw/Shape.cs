@@ -22,7 +22,7 @@ namespace CorelDraw
         internal bool Closed = true;
         internal List<CorelShape> Children = new List<CorelShape>();    // a group's shapes
         public List<CorelShape> Contents = new List<CorelShape>();    // PowerClip contents, front first
-        public List<Effect> EffectList = new List<Effect>();
+        internal List<Effect> EffectList = new List<Effect>();
 
         private CorelLayer layer;                       // set on a layer's top-level shapes
         private CorelShape up;                          // the group or PowerClip frame holding this one
@@ -50,6 +50,28 @@ namespace CorelDraw
             g.layer = first.layer; g.up = first.up; g.holder = first.holder;
             foreach (CorelShape s in shapes) s.Place(null, g, g.Children, g.Children.Count);
             return g;
+        }
+
+        // Gives the shape an effect, with the group it makes standing right behind it.
+        public CorelShape AddEffect(cdrEffectType type, cdrShapeType groupType)
+        {
+            double[] o = Box();
+            CorelShape g = Polygon(app, groupType, Corners(new[] { o[0] + 0.1, o[1] - 0.1, o[2] + 0.1, o[3] - 0.1 }));
+            g.Place(layer, up, holder, holder.IndexOf(this) + 1);
+            EffectList.Add(new CorelEffect(type, g));
+            return g;
+        }
+
+        // Copies made together keep their effects: an effect whose group was copied too points at
+        // that group's copy.
+        internal static void Relink(IList<CorelShape> from, IList<CorelShape> to)
+        {
+            for (int i = 0; i < from.Count; i++)
+                foreach (CorelEffect fx in from[i].EffectList)
+                {
+                    int j = from.IndexOf((CorelShape)fx.Group);
+                    if (j >= 0) to[i].EffectList.Add(new CorelEffect(fx.Type, to[j]));
+                }
         }
 
         // Puts this shape into a list (taking it out of its old one) at the given position.
@@ -356,10 +378,10 @@ namespace CorelDraw
         public TextRanges Paragraphs { get { return (TextRanges)story; } }
     }
 
-    // One effect a test gives a shape: the kind and the shapes it made.
-    public sealed class CorelEffect : Effect, EffectContour, EffectDropShadow, EffectInnerShadow, EffectExtrude, EffectBlend
+    // One effect of a shape: its kind and the group it made.
+    internal sealed class CorelEffect : Effect, EffectContour, EffectDropShadow, EffectInnerShadow, EffectExtrude, EffectBlend
     {
-        public CorelEffect(cdrEffectType type, Shape group, Shape start = null, Shape end = null) { Type = type; Group = group; StartShape = start; EndShape = end; }
+        public CorelEffect(cdrEffectType type, Shape group) { Type = type; Group = group; }
 
         public cdrEffectType Type { get; }
         public Shape Group;
@@ -373,8 +395,8 @@ namespace CorelDraw
         public Shape ExtrudeGroup { get { return Group; } }
         public Shape BevelGroup { get { return null; } }
         public Shape BlendGroup { get { return Group; } }
-        public Shape StartShape { get; }
-        public Shape EndShape { get; }
+        public Shape StartShape { get { return null; } }
+        public Shape EndShape { get { return null; } }
     }
 
     public sealed class CorelShapeRange : ShapeRange
@@ -404,13 +426,18 @@ namespace CorelDraw
             for (int i = Items.Count - 1; i >= 0; i--) Items[i].Place(null, frame, frame.Contents, 0);
         }
 
-        public void Copy() { app.Clipboard = Items.Select(s => s.Clone()).ToList(); }
+        public void Copy()
+        {
+            app.Clipboard = Items.Select(s => s.Clone()).ToList();
+            CorelShape.Relink(Items, app.Clipboard);
+        }
         public void Delete() { foreach (CorelShape s in Items) s.Delete(); }
 
         public ShapeRange Duplicate(double OffsetX, double OffsetY)
         {
             CorelShapeRange r = new CorelShapeRange(app);
             foreach (CorelShape s in Items) r.Items.Add((CorelShape)s.Duplicate(OffsetX, OffsetY));
+            CorelShape.Relink(Items, r.Items);
             return r;
         }
 
