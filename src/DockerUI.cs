@@ -807,7 +807,7 @@ namespace Ralnolia
                 // the default of 3 used until then.
                 migCost = c[1];
                 ShowCredits(c[0]);
-            }, err => { });
+            }, err => { }, hideStatus: false);
         }
 
         private void RunMigration()
@@ -860,7 +860,7 @@ namespace Ralnolia
                 bool success = done;
                 // Once a charge is approved, FinishMigration is always called, whether the run
                 // worked or not. The balance it returns updates the button.
-                RunInBackground(() => RalnoliaApi.FinishMigration(s, approval.Id, success), ShowCredits, err => { });
+                RunInBackground(() => RalnoliaApi.FinishMigration(s, approval.Id, success), ShowCredits, err => { }, hideStatus: false);
             }, err =>
             {
                 // A missing-credits answer only shows its message. The user stays signed in.
@@ -1354,11 +1354,14 @@ namespace Ralnolia
             return block;
         }
 
-        /// <summary>Runs work off the UI thread, then restores the UI. The actions are passed in.</summary>
-        private void RunInBackground<T>(Func<T> work, Action<T> done, Action<ApiException> failed = null)
+        /// <summary>
+        /// Runs work off the UI thread, then restores the UI. The actions are passed in. Follow-up
+        /// work passes hideStatus false, so the message its caller just showed stays.
+        /// </summary>
+        private void RunInBackground<T>(Func<T> work, Action<T> done, Action<ApiException> failed = null, bool hideStatus = true)
         {
             SetBusy(true);
-            HideStatus();
+            if (hideStatus) HideStatus();
             Task.Run(work).ContinueWith(t => Dispatcher.BeginInvoke((Action)(() =>
             {
                 SetBusy(false);
@@ -1746,8 +1749,8 @@ namespace Ralnolia
                 // A dead or over-limit plan matters more than the preview that failed: say it and refresh the card.
                 if (err.Code == "trial_ended" || err.Code == "expired" || err.Code == "limit_reached" || err.Code == "suspended")
                 {
-                    ShowStatus(err.Message);
                     RefreshLicense();
+                    ShowStatus(err.Message);
                 }
                 else HandleAccountError(err, s);
             });
@@ -1925,7 +1928,7 @@ namespace Ralnolia
                 int exported = result != null && result.Files > 0 ? shirts : 0;
                 // Always close the export, even when the build failed.
                 RunInBackground(() => RalnoliaApi.FinishExport(s, approval.Id, exported), lic => ShowLicense(lic),
-                    err => HandleAccountError(err, s));
+                    err => HandleAccountError(err, s), hideStatus: false);
                 // A null result means Build threw. Its message is already in the status note.
                 if (result != null) ShowExport(result, shirts);
                 else exportText.Text = "The export didn't finish. Fix the problem shown below and export again.";
@@ -1933,8 +1936,8 @@ namespace Ralnolia
             {
                 if (err.Code == "trial_ended" || err.Code == "expired" || err.Code == "limit_reached" || err.Code == "suspended")
                 {
-                    ShowStatus(err.Message);
                     RefreshLicense();
+                    ShowStatus(err.Message);
                 }
                 else HandleAccountError(err, s);
             });

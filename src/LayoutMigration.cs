@@ -684,6 +684,7 @@ namespace Ralnolia
                 // The mark is stripped, so a marked copy gets the role of its original name.
                 if (name.StartsWith(MarkPrefix, StringComparison.Ordinal)) name = name.Substring(MarkPrefix.Length);
                 name = name.Replace("#", "").Replace(" ", "");
+                if (name.StartsWith("PLAYERNUM") || name == "PLAYERNO") return "NUMBER";
                 if (name.StartsWith("PLAYERNAME") || name.StartsWith("PLAYER") || name.StartsWith("NAME")) return "NAME";
                 if (name.StartsWith("NUMBER") || name == "NO" || name == "NUM") return "NUMBER";
                 if (name.StartsWith("DEP")) return "DEP";

@@ -157,9 +157,9 @@ namespace Ralnolia
             foreach (XmlNode si in d.SelectNodes("/x:sst/x:si", nsm))
             {
                 StringBuilder sb = new StringBuilder();
-                // Descendant t nodes are concatenated so that rich-text runs join into a single
-                // cell string.
-                foreach (XmlNode t in si.SelectNodes(".//x:t", nsm)) sb.Append(t.InnerText);
+                // The plain and rich-text runs' t nodes are concatenated into a single cell string;
+                // phonetic readings (rPh) are left out.
+                foreach (XmlNode t in si.SelectNodes("x:t | x:r/x:t", nsm)) sb.Append(t.InnerText);
                 list.Add(sb.ToString());
             }
             return list;
@@ -245,7 +245,7 @@ namespace Ralnolia
             if (t == "inlineStr")
             {
                 StringBuilder sb = new StringBuilder();
-                foreach (XmlNode n in c.SelectNodes(".//x:t", ns)) sb.Append(n.InnerText);
+                foreach (XmlNode n in c.SelectNodes("x:is/x:t | x:is/x:r/x:t", ns)) sb.Append(n.InnerText);
                 return sb.ToString();
             }
             XmlNode v = c.SelectSingleNode("x:v", ns);

@@ -406,7 +406,7 @@ namespace Ralnolia
         {
             // One to three digits only, so "7" and "100" pass while "1000" and "-1" fail.
             if (string.IsNullOrEmpty(v) || v.Length > 3) return false;
-            foreach (char c in v) if (!char.IsDigit(c)) return false;
+            foreach (char c in v) if (c < '0' || c > '9') return false;
             return true;
         }
 

@@ -19,7 +19,7 @@ namespace Ralnolia
         public string Sha256;
         public long   Size;
 
-        public string VersionText { get { return Version.ToString(3); } }
+        public string VersionText { get { return Updater.Normal(Version).ToString(3); } }
         /// <summary>
         /// For example, 5,242,880 bytes gives "5.0 MB".
         /// </summary>
@@ -130,7 +130,7 @@ namespace Ralnolia
         }
 
         // A version comparison does not count the fourth number.
-        private static Version Normal(Version v)
+        internal static Version Normal(Version v)
         {
             // A two-part version has Build -1, so it is clamped to 0. That makes 1.4 compare equal
             // to 1.4.0.

@@ -42,6 +42,8 @@ public class RosterTests
     [InlineData("1,Ann,10,M\n2,Ben,7,L\n3,Cy,23,XL\n4,Di,5,S", "Ann|10|M", null)]
     // A first row that is neither size nor number is taken as an unknown header.
     [InlineData("Player,Shirt,Jersey\nAnn,10,M\nBen,7,L\nCy,23,XL", "Ann|10|M", "Player")]
+    // A full-width digit is not counted as a number.
+    [InlineData("Ann,10,M\nBen,７,L\nCy,23,XL\nDi,5,S", "Ann|10|M", null)]
     public void ListWithoutHeaderHasItsColumnsGuessed(string raw, string first, string header)
     {
         RosterResult r = RosterReader.Read(raw);
@@ -65,7 +67,7 @@ public class RosterTests
     public void XlsxImportReadsTheOrderListSheet()
     {
         string path = Path.Combine(Path.GetTempPath(), "ralnolia-roster-" + Guid.NewGuid().ToString("N") + ".xlsx");
-        string[] shared = { "Name", "No", "Size", "<r><t>An</t></r><r><t>n</t></r>", "M", "Ben", "L", "Cy", "XL", "Zed", "S" };
+        string[] shared = { "Name", "No", "Size", "<r><t>An</t></r><r><t>n</t></r><rPh sb='0' eb='3'><t>アン</t></rPh>", "M", "Ben", "L", "Cy", "XL", "Zed", "S" };
         try
         {
             // The first tab is a roster too, but a tab called "Order List" is preferred.

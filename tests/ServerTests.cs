@@ -151,7 +151,7 @@ public class ServerTests : IDisposable
         string hash;
         using (SHA256 sha = SHA256.Create())
             hash = BitConverter.ToString(sha.ComputeHash(rightHash ? zip : new byte[1])).Replace("-", "").ToLowerInvariant();
-        UpdateInfo info = new UpdateInfo { Version = new Version(99, 0, 0), Sha256 = hash, Size = zip.Length + extra };
+        UpdateInfo info = new UpdateInfo { Version = new Version(99, 0), Sha256 = hash, Size = zip.Length + extra };
         string updates = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Ralnolia", "updates");
         try
         {
