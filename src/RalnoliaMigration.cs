@@ -1,22 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Security.Cryptography;
-using System.Text.RegularExpressions;
-using System.Web.Script.Serialization;
-using System.Windows;
-using System.Windows.Interop;
-using System.Windows.Media;
 using Corel.Interop.VGCore;
-using Application = System.Windows.Application;
-using Binding = System.Windows.Data.Binding;
-using Brushes = System.Windows.Media.Brushes;
-using MessageBox = System.Windows.MessageBox;
-using TextBox = System.Windows.Controls.TextBox;
-using Window = System.Windows.Window;
 
 namespace Ralnolia
 {
