@@ -21,19 +21,19 @@ namespace Ralnolia {
             }
             return pp;
         }
-        public readonly System.Collections.Generic.List<string> SizePages = new System.Collections.Generic.List<string>();
-        public readonly System.Collections.Generic.List<string> SleevePages = new System.Collections.Generic.List<string>();
-        public readonly System.Collections.Generic.List<string> ShortsPages = new System.Collections.Generic.List<string>();
-        public readonly System.Collections.Generic.List<string> OtherPages = new System.Collections.Generic.List<string>();
+        public readonly List<string> SizePages = new List<string>();
+        public readonly List<string> SleevePages = new List<string>();
+        public readonly List<string> ShortsPages = new List<string>();
+        public readonly List<string> OtherPages = new List<string>();
 
         // Base size -> its page, overall (not per pattern).
-        public readonly System.Collections.Generic.Dictionary<string, string> BodyPage = new System.Collections.Generic.Dictionary<string, string>();
-        public readonly System.Collections.Generic.Dictionary<string, string> SleevePage = new System.Collections.Generic.Dictionary<string, string>();
-        public readonly System.Collections.Generic.Dictionary<string, string> ShortsPage = new System.Collections.Generic.Dictionary<string, string>();
+        public readonly Dictionary<string, string> BodyPage = new Dictionary<string, string>();
+        public readonly Dictionary<string, string> SleevePage = new Dictionary<string, string>();
+        public readonly Dictionary<string, string> ShortsPage = new Dictionary<string, string>();
 
         // Pattern name -> that pattern's own pages. Each pattern carries its own set of
         // sizes, so a pattern only ever matches the pages that actually belong to it.
-        public readonly System.Collections.Generic.Dictionary<string, PatternPages> Patterns = new System.Collections.Generic.Dictionary<string, PatternPages>();
+        public readonly Dictionary<string, PatternPages> Patterns = new Dictionary<string, PatternPages>();
     }
 
     // One design pattern: its sizes, kept separate from every other pattern so that a
@@ -42,10 +42,10 @@ namespace Ralnolia {
         public string Name;
         public string Key;
         public string Label { get { return Name + " (" + Body.Count + " size" + (Body.Count == 1 ? "" : "s") + ")"; } }
-        public readonly System.Collections.Generic.List<string> Pages = new System.Collections.Generic.List<string>();
-        public readonly System.Collections.Generic.Dictionary<string, string> Body = new System.Collections.Generic.Dictionary<string, string>();
-        public readonly System.Collections.Generic.Dictionary<string, string> Sleeve = new System.Collections.Generic.Dictionary<string, string>();
-        public readonly System.Collections.Generic.Dictionary<string, string> Shorts = new System.Collections.Generic.Dictionary<string, string>();
+        public readonly List<string> Pages = new List<string>();
+        public readonly Dictionary<string, string> Body = new Dictionary<string, string>();
+        public readonly Dictionary<string, string> Sleeve = new Dictionary<string, string>();
+        public readonly Dictionary<string, string> Shorts = new Dictionary<string, string>();
     }
 
     // Corel VGCore adapter: live access to the running CorelDRAW, with no PDF round-trip.
@@ -215,9 +215,8 @@ namespace Ralnolia {
             // Drops spaces, hyphens, dots and underscores before matching: "x-large" becomes
             // "XLARGE", then "XL". Unmatched input comes back in this stripped, upper-case form.
             string u = (s ?? "").Trim().Replace(" ", "").Replace("-", "").Replace(".", "").Replace("_", "").ToUpperInvariant();
-            string[][] names = SizeNames;
-            for (int i = 0; i < names.Length; i++)
-                foreach (string name in names[i]) if (u == name) return names[i][0];
+            for (int i = 0; i < SizeNames.Length; i++)
+                foreach (string name in SizeNames[i]) if (u == name) return SizeNames[i][0];
             return u;
         }
 

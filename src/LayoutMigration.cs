@@ -27,7 +27,7 @@ namespace Ralnolia
         // candidates in page order, left to right.
         private const double SamePiece = 0.22;
 
-        public static MigPlan Plan(Corel.Interop.VGCore.Application app, string sourcePage,
+        public static MigPlan Plan(Application app, string sourcePage,
             double logoGrowthPercent)
         {
             // AllFinals is handled before the document check, because PlanAll does its own check.
@@ -46,8 +46,8 @@ namespace Ralnolia
             plan.SourcePage = src.Name;
             // All thresholds are in inches. The unit is switched for the reading and restored in
             // finally, even on an exception.
-            Corel.Interop.VGCore.cdrUnit oldUnit = doc.Unit;
-            doc.Unit = Corel.Interop.VGCore.cdrUnit.cdrInch;
+            cdrUnit oldUnit = doc.Unit;
+            doc.Unit = cdrUnit.cdrInch;
             try
             {
                 ReadSource(src, plan);
@@ -123,7 +123,7 @@ namespace Ralnolia
 
         // One migration covering every FINAL page, each planned on its own, its pieces and size
         // matches pooled.
-        private static MigPlan PlanAll(Corel.Interop.VGCore.Application app, double logoGrowthPercent)
+        private static MigPlan PlanAll(Application app, double logoGrowthPercent)
         {
             if (app == null || app.Documents.Count == 0 || app.ActiveDocument == null)
                 throw new InvalidOperationException("Open your master file first.");
@@ -202,12 +202,12 @@ namespace Ralnolia
         }
 
         // Carries out the plan as one undo step. Returns the number of size pages written.
-        public static int Run(Corel.Interop.VGCore.Application app, MigPlan plan)
+        public static int Run(Application app, MigPlan plan)
         {
             Document doc = app.ActiveDocument;
             int written = 0;
             bool oldOpt = app.Optimization, oldEvents = app.EventsEnabled;
-            Corel.Interop.VGCore.cdrUnit oldUnit = doc.Unit;
+            cdrUnit oldUnit = doc.Unit;
             // One command group, so a single undo reverts the whole run. EndCommandGroup sits in
             // finally, so the group is always closed.
             doc.BeginCommandGroup("Ralnolia layout migration");
@@ -216,7 +216,7 @@ namespace Ralnolia
                 // Optimization and events stay off during the work and are restored in finally.
                 app.Optimization = true;
                 app.EventsEnabled = false;
-                doc.Unit = Corel.Interop.VGCore.cdrUnit.cdrInch;
+                doc.Unit = cdrUnit.cdrInch;
                 foreach (MigSize size in plan.Sizes)
                 {
                     // Sizes without a match are skipped and not counted, and their earlier copies
@@ -1229,7 +1229,7 @@ namespace Ralnolia
 
         // Pages to offer as the source: all FINAL pages (when there are two or more), then FINAL,
         // then the rest.
-        public static List<string> SourceCandidates(Corel.Interop.VGCore.Application app)
+        public static List<string> SourceCandidates(Application app)
         {
             List<string> names = new List<string>();
             DesignInfo info = CorelDesign.Read(app);

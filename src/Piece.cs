@@ -39,7 +39,7 @@ namespace Ralnolia
         /// <summary>
         /// The list passed to LayoutPlan.Pieces; Piece.Owner is an index into it.
         /// </summary>
-        public System.Collections.Generic.IList<RosterRow> Rows;
+        public IList<RosterRow> Rows;
     }
 
     // What ExportJob.Build wrote: the job folder, the canvases and their total length, the dpi
