@@ -162,16 +162,16 @@ namespace Ralnolia
                     // changed.
                     var sr = content.Duplicate(0, 0);
                     sr.MoveToLayer(dest.ActiveLayer);
-                    int nameH = FillPerson(sr, row, piece.Kind, settings);
-                    int nameM = FillText(sr, 1, (row.Dep ?? ""), false, settings);
-                    FillText(sr, 3, (row.Remarks ?? "").Trim(), false, settings);
+                    int nameLabels = FillPerson(sr, row, piece.Kind, settings);
+                    int depLabels = FillText(sr, TagDep, (row.Dep ?? ""), false, settings);
+                    FillText(sr, TagRemarks, (row.Remarks ?? "").Trim(), false, settings);
                     if (piece.Kind == PieceKind.Body)
                     {
                         // Only body pieces are checked for missing labels. A NoName row or a blank
                         // name is not reported.
-                        if (nameH == 0 && !row.NoName && !string.IsNullOrWhiteSpace(row.Name))
+                        if (nameLabels == 0 && !row.NoName && !string.IsNullOrWhiteSpace(row.Name))
                             missingName.Add(piece.Page);
-                        if (nameM == 0 && !string.IsNullOrWhiteSpace(row.Dep))
+                        if (depLabels == 0 && !string.IsNullOrWhiteSpace(row.Dep))
                             missingDep.Add(piece.Page);
                     }
 
@@ -313,26 +313,26 @@ namespace Ralnolia
                         int bi = BackIndex(pcs, settings);
                         // Told apart while the name and number lines are still there: the front
                         // piece is given the front number, the back the number below.
-                        FillText(pcs[1 - bi], 2, row.EffectiveFrontNumber ?? "", false, settings);
+                        FillText(pcs[1 - bi], TagNum, row.EffectiveFrontNumber ?? "", false, settings);
                         rest = pcs[bi];
                     }
                 }
-                FillText(sr, 0, "", false, settings);
-                FillText(rest, 2, kind == PieceKind.Shorts ? (row.EffectiveShortsNumber ?? "") : number, false, settings);
+                FillText(sr, TagName, "", false, settings);
+                FillText(rest, TagNum, kind == PieceKind.Shorts ? (row.EffectiveShortsNumber ?? "") : number, false, settings);
                 return 0;
             }
 
             if (kind == PieceKind.Sleeves)
             {
-                int h = FillText(sr, 0, Or(row.SleeveName, name), false, settings);
-                FillText(sr, 2, number, false, settings);
+                int h = FillText(sr, TagName, Or(row.SleeveName, name), false, settings);
+                FillText(sr, TagNum, number, false, settings);
                 return h;
             }
 
             if (kind == PieceKind.Shorts)
             {
-                int h = FillText(sr, 0, Or(row.ShortsName, name), false, settings);
-                FillText(sr, 2, row.EffectiveShortsNumber ?? "", false, settings);
+                int h = FillText(sr, TagName, Or(row.ShortsName, name), false, settings);
+                FillText(sr, TagNum, row.EffectiveShortsNumber ?? "", false, settings);
                 return h;
             }
 
@@ -341,8 +341,8 @@ namespace Ralnolia
             // and number slot gets the plain name and number.
             if (pieces == null || pieces.Count != 2)
             {
-                int h = FillText(sr, 0, name, false, settings);
-                FillText(sr, 2, number, false, settings);
+                int h = FillText(sr, TagName, name, false, settings);
+                FillText(sr, TagNum, number, false, settings);
                 return h;
             }
 
@@ -353,8 +353,8 @@ namespace Ralnolia
                 bool isBack = (i == back);
                 // The back always gets the roster name. The front uses FrontName when it isn't
                 // blank.
-                count += FillText(pieces[i], 0, isBack ? name : Or(row.FrontName, name), false, settings);
-                FillText(pieces[i], 2, isBack ? number : (row.EffectiveFrontNumber ?? ""), false, settings);
+                count += FillText(pieces[i], TagName, isBack ? name : Or(row.FrontName, name), false, settings);
+                FillText(pieces[i], TagNum, isBack ? number : (row.EffectiveFrontNumber ?? ""), false, settings);
             }
             return count;
         }
@@ -374,8 +374,8 @@ namespace Ralnolia
                 if (n.Contains("FRONT")) return 1 - i;
             }
             // Dry runs only count the name labels on each piece and leave the text unchanged.
-            bool a = FillText(pcs[0], 0, "", true, settings) > 0;
-            bool b = FillText(pcs[1], 0, "", true, settings) > 0;
+            bool a = FillText(pcs[0], TagName, "", true, settings) > 0;
+            bool b = FillText(pcs[1], TagName, "", true, settings) > 0;
             if (a && !b) return 0;
             if (b && !a) return 1;
             double ha = NumHeight(pcs[0]), hb = NumHeight(pcs[1]);
@@ -455,7 +455,7 @@ namespace Ralnolia
                     {
                         var story = s.Text.Story;
                         for (int p = 1; p <= story.Paragraphs.Count; p++)
-                            if (LineMatches(Strip(story.Paragraphs[p, 1].Text), 2)) { h = Math.Max(h, s.SizeHeight); break; }
+                            if (LineMatches(Strip(story.Paragraphs[p, 1].Text), TagNum)) { h = Math.Max(h, s.SizeHeight); break; }
                     }
                     if (HasPowerClip(s)) h = Math.Max(h, NumHeight(s.PowerClip.Shapes.All()));
                 }
@@ -467,8 +467,7 @@ namespace Ralnolia
         private static string ObjName(Shape s)
         {
             var n = (s.Name ?? "").Trim();
-            const string P = "KR>";
-            return n.StartsWith(P, StringComparison.Ordinal) ? n.Substring(P.Length).Trim() : n;
+            return n.StartsWith(LayoutMigration.MarkPrefix, StringComparison.Ordinal) ? n.Substring(LayoutMigration.MarkPrefix.Length).Trim() : n;
         }
 
         // mode: 0 = name (and SHORTS NAME), 1 = DEP, 2 = number, 3 = remarks
@@ -495,9 +494,9 @@ namespace Ralnolia
                     double cx = s.CenterX;
                     // The DEP label keeps its text up to the trailing digits and replaces only the
                     // digits. The other labels replace the whole text.
-                    if (mode == 1 && nm == "DEP") { if (!dry) { Center(s.Text.Story); s.Text.Story.Text = SwapTrailingNumber(s.Text.Story.Text, value); } named = true; }
-                    else if (mode == 0 && (nm == "NAME" || nm == "PLAYER" || nm == "PLAYERNAME") ||
-                        (mode == 2 && nm == "NUMBER") || (mode == 3 && (nm == "REMARKS" || nm == "REMARK"))) { if (!dry) { Center(s.Text.Story); s.Text.Story.Text = value; } named = true; }
+                    if (mode == TagDep && nm == "DEP") { if (!dry) { Center(s.Text.Story); s.Text.Story.Text = SwapTrailingNumber(s.Text.Story.Text, value); } named = true; }
+                    else if (mode == TagName && (nm == "NAME" || nm == "PLAYER" || nm == "PLAYERNAME") ||
+                        (mode == TagNum && nm == "NUMBER") || (mode == TagRemarks && (nm == "REMARKS" || nm == "REMARK"))) { if (!dry) { Center(s.Text.Story); s.Text.Story.Text = value; } named = true; }
                     else named = FillLines(s, mode, value, dry) > 0;
                     if (named && !dry) FinishText(s, mode, cx, settings);
                     if (named) count++;
@@ -577,7 +576,7 @@ namespace Ralnolia
         {
             try
             {
-                if (mode == 0)
+                if (mode == TagName)
                 {
                     var max = NameMaxWidth(s, settings);
                     // Only single-paragraph artistic text is narrowed. The height stays the same,
@@ -586,7 +585,7 @@ namespace Ralnolia
                         s.Text.Story.Paragraphs.Count == 1 && s.SizeWidth > max + Tol)
                         s.SetSize(max, s.SizeHeight);
                 }
-                else if (mode == 3)
+                else if (mode == TagRemarks)
                 {
                     var max = RemarksMaxWidth(s, settings);
                     if (max > 0 && s.Text.Type == cdrTextType.cdrArtisticText && s.SizeWidth > max + Tol)
@@ -637,15 +636,15 @@ namespace Ralnolia
             var l = (ln ?? "").ToUpperInvariant().Replace(" ", "").Replace("\u00A0", "").Replace("\t", "").Replace("\x0B", "");
             // DEP lines need more than "DEP" and must end in a digit after spaces are removed. For
             // example, "DEP. NO. 0000" becomes "DEP.NO.0000" and matches.
-            if (mode == 1) return l.Length > 3 && l.StartsWith("DEP", StringComparison.Ordinal) && char.IsDigit(l[l.Length - 1]);
-            if (mode == 2) return l == "##" || l == "00" || l == "NUMBER";
-            if (mode == 3) return l == "REMARKS" || l == "REMARK";
+            if (mode == TagDep) return l.Length > 3 && l.StartsWith("DEP", StringComparison.Ordinal) && char.IsDigit(l[l.Length - 1]);
+            if (mode == TagNum) return l == "##" || l == "00" || l == "NUMBER";
+            if (mode == TagRemarks) return l == "REMARKS" || l == "REMARK";
             return l == "NAME" || l == "PLAYER" || l == "PLAYERNAME";
         }
 
         private static string NewLine(string ln, int mode, string value)
         {
-            if (mode != 1) return value;
+            if (mode != TagDep) return value;
             return SwapTrailingNumber(ln, value);
         }
 
