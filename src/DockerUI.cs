@@ -857,10 +857,9 @@ namespace Ralnolia
                 {
                     ShowStatus("The migration stopped: " + e.Message + " Use Ctrl+Z to undo what was done. Your credits are being returned.");
                 }
-                bool success = done;
                 // Once a charge is approved, FinishMigration is always called, whether the run
                 // worked or not. The balance it returns updates the button.
-                RunInBackground(() => RalnoliaApi.FinishMigration(s, approval.Id, success), ShowCredits, err => { }, hideStatus: false);
+                RunInBackground(() => RalnoliaApi.FinishMigration(s, approval.Id, done), ShowCredits, err => { }, hideStatus: false);
             }, err =>
             {
                 // A missing-credits answer only shows its message. The user stays signed in.
@@ -1089,17 +1088,16 @@ namespace Ralnolia
 
         private UIElement BuildExport()
         {
-            Card card = new Card("5", "Export", recommended: false);
-            exportCard = card;
-            card.SetPill("Preview first", Tone.Neutral);
+            exportCard = new Card("5", "Export", recommended: false);
+            exportCard.SetPill("Preview first", Tone.Neutral);
             exportText = Small("Builds the PRINT pages from the preview, fills every name, number and DEP number, and saves the print files, the job sheet and the job list (CSV) in the job folder. The shirts count on your plan.",
                 Theme.Muted, new Thickness(0, 0, 0, 8));
-            card.Body.Children.Add(exportText);
+            exportCard.Body.Children.Add(exportText);
             exportButton = MakeButton("Export", Theme.GoldButton);
             exportButton.IsEnabled = false;
             exportButton.Click += (s, e) => Export();
-            card.Body.Children.Add(exportButton);
-            return card.Root;
+            exportCard.Body.Children.Add(exportButton);
+            return exportCard.Root;
         }
 
         // ------------------------------------------------------------------ update banner
@@ -1572,7 +1570,7 @@ namespace Ralnolia
         {
             OpenFileDialog dialog = new OpenFileDialog
             {
-                Filter = "Rosters (*.xlsx;*.xlsm;*.csv;*.txt)|*.xlsx;*.xlsm;*.csv;*.txt|All files (*.*)|*.*",
+                Filter = RosterFiles.OpenFilter,
                 Title = "Ralnolia - choose the roster file"
             };
             if (dialog.ShowDialog() != true) return;

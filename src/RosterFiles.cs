@@ -265,10 +265,9 @@ namespace Ralnolia
                 string fmt;
                 if (int.TryParse(c.GetAttribute("s"), out s) && s >= 0 && s < xfs.Count && fmts.TryGetValue(xfs[s], out fmt))
                 {
-                    string pat = fmt;
                     // keeps vendors' deliberately zero-padded codes ("030") alive when Excel stored them as numbers
-                    if (pat.Length > 0 && pat.All(ch => ch == '0') && raw.All(char.IsDigit) && raw.Length < pat.Length)
-                        raw = new string('0', pat.Length - raw.Length) + raw;
+                    if (fmt.Length > 0 && fmt.All(ch => ch == '0') && raw.All(char.IsDigit) && raw.Length < fmt.Length)
+                        raw = new string('0', fmt.Length - raw.Length) + raw;
                 }
             }
             return raw;
