@@ -88,9 +88,9 @@ namespace Ralnolia
                 string n = (DepNumber ?? "").Trim();
                 if (n.Length > 0)
                 {
-                    System.Text.StringBuilder digits0 = new System.Text.StringBuilder();
-                    foreach (char c in n) if (char.IsDigit(c)) digits0.Append(c);
-                    return digits0.Length > 0 ? digits0.ToString() : n;
+                    System.Text.StringBuilder digits = new System.Text.StringBuilder();
+                    foreach (char c in n) if (char.IsDigit(c)) digits.Append(c);
+                    return digits.Length > 0 ? digits.ToString() : n;
                 }
                 string r = (Remarks ?? "").Trim();
                 int p = r.ToUpperInvariant().IndexOf("DEP", StringComparison.Ordinal);
@@ -147,40 +147,40 @@ namespace Ralnolia
             List<string[]> rows = ToRows(raw);
             RosterResult result = new RosterResult();
 
-            int topStart = -1, topRow = -1;
-            Dictionary<Field, int> topCols = null;
+            int firstFilled = -1, headerRow = -1;
+            Dictionary<Field, int> cols = null;
             // Looks for a header from the first non-blank row through the 25 rows after it, blanks
             // included. If none qualifies, columns are guessed from content.
             for (int i = 0; i < rows.Count; i++)
             {
                 if (Blank(rows[i])) continue;
-                if (topStart < 0) topStart = i;
+                if (firstFilled < 0) firstFilled = i;
 
                 Dictionary<Field, int> map;
                 if (HeaderMap(rows[i], out map))
                 {
-                    topRow = i;
-                    topCols = map;
+                    headerRow = i;
+                    cols = map;
                     break;
                 }
-                if (i - topStart >= 25) break;
+                if (i - firstFilled >= 25) break;
             }
             // All-blank input returns an empty result with no columns.
-            if (topStart < 0) return result;
+            if (firstFilled < 0) return result;
 
             int first;
-            if (topRow >= 0)
+            if (headerRow >= 0)
             {
-                result.HeaderCells = rows[topRow];
-                first = topRow + 1;
+                result.HeaderCells = rows[headerRow];
+                first = headerRow + 1;
             }
             else
             {
                 result.Guessed = true;
-                first = GuessColumns(rows, topStart, out topCols);
+                first = GuessColumns(rows, firstFilled, out cols);
                 if (first > 0) result.HeaderCells = rows[first - 1];
             }
-            foreach (KeyValuePair<Field, int> c0 in topCols) result.Columns[c0.Key] = c0.Value;
+            foreach (KeyValuePair<Field, int> column in cols) result.Columns[column.Key] = column.Value;
 
             // Where these columns are absent, the name and shorts-size fields below copy the main
             // name and size.
@@ -196,15 +196,15 @@ namespace Ralnolia
 
                 Dictionary<Field, int> repeat;
                 // Once a header was found, any later row that also reads as a header is skipped.
-                if (topRow >= 0 && HeaderMap(cells, out repeat)) continue;
+                if (headerRow >= 0 && HeaderMap(cells, out repeat)) continue;
 
-                string name   = Cell(cells, topCols, Field.Name);
-                string number = Cell(cells, topCols, Field.Number);
-                string size   = Cell(cells, topCols, Field.Size);
+                string name   = Cell(cells, cols, Field.Name);
+                string number = Cell(cells, cols, Field.Number);
+                string size   = Cell(cells, cols, Field.Size);
 
                 // A row with no name, number, size or front name is dropped, even if it has
                 // remarks.
-                if ((name + number + size + Cell(cells, topCols, Field.FrontName)).Length == 0) continue;
+                if ((name + number + size + Cell(cells, cols, Field.FrontName)).Length == 0) continue;
 
                 // A totals line without a number is not a player.
                 if (IsTotalRow(cells) && number.Length == 0) continue;
@@ -214,15 +214,15 @@ namespace Ralnolia
                     Name       = name,
                     Number     = number,
                     Size       = size,
-                    Remarks    = Cell(cells, topCols, Field.Remarks),
-                    DepNumber  = Cell(cells, topCols, Field.DepNo),
+                    Remarks    = Cell(cells, cols, Field.Remarks),
+                    DepNumber  = Cell(cells, cols, Field.DepNo),
 
-                    FrontName    = frontOn  ? Cell(cells, topCols, Field.FrontName)   : name,
-                    SleeveName   = sleeveOn ? Cell(cells, topCols, Field.SleeveName)  : name,
-                    FrontNumber  = Cell(cells, topCols, Field.FrontNumber),
-                    ShortsNumber = Cell(cells, topCols, Field.ShortsNumber),
-                    ShortsName   = shortsOn ? Cell(cells, topCols, Field.ShortsName)  : name,
-                    ShortsSize   = sSizeOn  ? Cell(cells, topCols, Field.ShortsSize)  : size,
+                    FrontName    = frontOn  ? Cell(cells, cols, Field.FrontName)   : name,
+                    SleeveName   = sleeveOn ? Cell(cells, cols, Field.SleeveName)  : name,
+                    FrontNumber  = Cell(cells, cols, Field.FrontNumber),
+                    ShortsNumber = Cell(cells, cols, Field.ShortsNumber),
+                    ShortsName   = shortsOn ? Cell(cells, cols, Field.ShortsName)  : name,
+                    ShortsSize   = sSizeOn  ? Cell(cells, cols, Field.ShortsSize)  : size,
 
                     Check = ""
                 });
@@ -440,9 +440,9 @@ namespace Ralnolia
             int[] filled = new int[width];
             int[] nSize = new int[width], nNum = new int[width], nOther = new int[width];
             int[] nSeq = new int[width], lenSum = new int[width];
-            int[] last0 = new int[width];
+            int[] lastNumber = new int[width];
             // Starting at -99 means the first value can never count as continuing a sequence.
-            for (int c = 0; c < width; c++) last0[c] = -99;
+            for (int c = 0; c < width; c++) lastNumber[c] = -99;
 
             for (int i = firstRow; i <= last; i++)
             {
@@ -462,8 +462,8 @@ namespace Ralnolia
                         int n = int.Parse(v, System.Globalization.CultureInfo.InvariantCulture);
                         // Counts values exactly one above the previous number in the column, e.g.
                         // 1,2,3,4 gives 3.
-                        if (n == last0[c] + 1) nSeq[c]++;
-                        last0[c] = n;
+                        if (n == lastNumber[c] + 1) nSeq[c]++;
+                        lastNumber[c] = n;
                     }
                     else if (v.Any(char.IsLetter)) nOther[c]++;
                 }
