@@ -75,7 +75,7 @@ namespace Ralnolia
                     AddPages(info.ShortsPage, sizes, src.Name, false, "", 0, true);
 
                     // Every other pattern follows in name order, each in a size group of its own.
-                    HashSet<string> otherName =
+                    HashSet<string> otherNames =
                         new HashSet<string>(info.OtherPages.Select(CorelDesign.Compact));
                     // Group 0 belongs to the main pages, so other patterns start at 1, each with
                     // its own size range.
@@ -85,7 +85,7 @@ namespace Ralnolia
                     {
                         // Both forms of a pattern's FINAL page name are checked, on compacted
                         // names.
-                        if (otherName.Contains("FINAL" + p.Key) || otherName.Contains(p.Key + "FINAL"))
+                        if (otherNames.Contains("FINAL" + p.Key) || otherNames.Contains(p.Key + "FINAL"))
                             continue; // this pattern has a FINAL page of its own
                         AddPattern(p, sizes, src.Name, group++);
                     }
@@ -131,17 +131,17 @@ namespace Ralnolia
             List<string> finals = FinalPages(info);
             MigPlan all = new MigPlan();
             // The plain FINAL page (or else the first one not named after a pattern) goes first.
-            string pattern = finals.FirstOrDefault(f => CorelDesign.Compact(f) == "FINAL");
+            string plain = finals.FirstOrDefault(f => CorelDesign.Compact(f) == "FINAL");
             List<string> order = new List<string>();
             foreach (string f in finals)
             {
                 string norm = CorelDesign.Compact(f).Replace("FINAL", "");
                 if (norm.Length > 0 && info.Patterns.ContainsKey(norm)) order.Add(f);
-                else if (pattern == null) pattern = f;
-                else if (f != pattern)
+                else if (plain == null) plain = f;
+                else if (f != plain)
                     all.Notes.Add(f + " was left out: its name doesn't match a pattern (name it like SANDO FINAL for the Sando pages).");
             }
-            if (pattern != null) order.Insert(0, pattern);
+            if (plain != null) order.Insert(0, plain);
             if (order.Count == 0)
             {
                 all.Problems.Add("No FINAL page found. Put the finished design on a page named FINAL (and SANDO FINAL for the Sando pages).");
@@ -838,8 +838,8 @@ namespace Ralnolia
                     else loose.Add(s);
                 }
             }
-            // Finish must run before Label, which reads Rel.
-            Finish(plan.Pieces);
+            // SetRel must run before Label, which reads Rel.
+            SetRel(plan.Pieces);
             Label(plan.Pieces);
             foreach (Shape s in loose)
             {
@@ -1036,7 +1036,7 @@ namespace Ralnolia
         }
 
         // Size of each piece relative to the largest of the set.
-        private static void Finish(List<MigPiece> set)
+        private static void SetRel(List<MigPiece> set)
         {
             double max = set.Count == 0 ? 1d : set.Max(x => x.Area);
             foreach (MigPiece piece in set)
@@ -1086,9 +1086,9 @@ namespace Ralnolia
             // Candidates far from every source piece's size are dropped. With source areas of 20
             // to 200, only candidates from 5 to 500 remain.
             List<MigPiece> pool = candidates.Where(c => c.Area <= maxA * 2.5 && c.Area >= minA * 0.25).ToList();
-            Finish(pool);
+            SetRel(pool);
             // The pool is capped at the 16 largest candidates to bound the exhaustive search.
-            // Finish ran on the same largest area, so the cap leaves Rel unchanged.
+            // SetRel ran on the same largest area, so the cap leaves Rel unchanged.
             pool = pool.OrderByDescending(c => c.Area).Take(16).ToList();
 
             int n = pieces.Count;
