@@ -7,7 +7,7 @@ using CorelDraw;
 using Ralnolia;
 using Xunit;
 
-// Job 11: export (DockerUI.Export) behind the licence check: ExportJob.MakeFolder and ExportJob.Build
+// Export (DockerUI.Export) behind the licence check: ExportJob.MakeFolder and ExportJob.Build
 // on the CorelDRAW stand-in, after a preview planned by the account server stand-in.
 public class ExportTests : IDisposable
 {

@@ -6,7 +6,7 @@ using System.Text;
 using Ralnolia;
 using Xunit;
 
-// Jobs 8 and 9: paste a roster (RosterReader.Read) and import a roster file (RosterFiles.Read).
+// Paste a roster (RosterReader.Read) and import a roster file (RosterFiles.Read).
 public class RosterTests
 {
     static string First(RosterResult r) => r.Rows[0].Name + "|" + r.Rows[0].Number + "|" + r.Rows[0].Size;

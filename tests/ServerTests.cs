@@ -9,7 +9,7 @@ using Ralnolia;
 using RalnoliaStandIn;
 using Xunit;
 
-// Jobs 2, 7, 10, 11 and 12 against the account server stand-in (stubs/RalnoliaServer): sign-in,
+// Against the account server stand-in (stubs/RalnoliaServer): sign-in,
 // credits, export approval, layout packing, update check and download.
 public class ServerTests : IDisposable
 {

@@ -8,7 +8,7 @@ using Org.BouncyCastle.Security;
 using Ralnolia;
 using Xunit;
 
-// Job 1's saved sign-in: SessionStore keeps it, and Signature.Verify only lets the server's tokens through.
+// The saved sign-in: SessionStore keeps it, and Signature.Verify only lets the server's tokens through.
 public class SessionTests
 {
     // A token in the server's form (right typ, not expired), signed with a key the test makes, not the server's.

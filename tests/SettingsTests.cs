@@ -7,7 +7,7 @@ using Microsoft.Win32;
 using Ralnolia;
 using Xunit;
 
-// Job 4: shop settings saved to and loaded from the registry (under Mono, files in ~/.mono/registry).
+// Shop settings saved to and loaded from the registry (under Mono, files in ~/.mono/registry).
 public class SettingsTests : IDisposable
 {
     const string Key = @"Software\VB and VBA Program Settings\NorbeFen Ralnolia\Settings";
