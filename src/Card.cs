@@ -20,7 +20,7 @@ namespace Ralnolia
         private readonly Path chevron;
         private bool open = true;
 
-        public Card(string badge, string title, bool recommended)
+        public Card(string badge, string title, bool collapsible)
         {
             // Column order is badge, title, pill, chevron. The star column lets a long title trim
             // with an ellipsis instead of pushing the pill and chevron out of view.
@@ -73,7 +73,7 @@ namespace Ralnolia
             Body = new StackPanel { Margin = new Thickness(0, 10, 0, 0) };
             page.Children.Add(Body);
 
-            if (recommended)
+            if (collapsible)
             {
                 // The chevron only exists for collapsible cards, which is why IsOpen checks it for
                 // null.

@@ -372,7 +372,7 @@ namespace Ralnolia
 
         private UIElement BuildSettings()
         {
-            settingsCard = new Card("⚙", "Shop settings", recommended: true);
+            settingsCard = new Card("⚙", "Shop settings", collapsible: true);
             StackPanel body = settingsCard.Body;
 
             shopBox = Input();
@@ -535,7 +535,7 @@ namespace Ralnolia
 
         private UIElement BuildDesign()
         {
-            designCard = new Card("1", "Design check", recommended: false);
+            designCard = new Card("1", "Design check", collapsible: false);
             designCard.SetPill("Not checked", Tone.Neutral);
             StackPanel body = designCard.Body;
             designText = Small("Open your master file (one page per size), then click Check design.", Theme.Muted,
@@ -577,9 +577,9 @@ namespace Ralnolia
                 AddDesignRow("Shorts", info.ShortsPages, required: false);
                 if (info.Patterns.Count > 0)
                 {
-                    List<string> pagesLabels = new List<string>();
-                    foreach (PatternPages p in info.Patterns.Values) pagesLabels.Add(p.Label);
-                    AddDesignRow("Patterns", pagesLabels, required: false);
+                    List<string> patternLabels = new List<string>();
+                    foreach (PatternPages p in info.Patterns.Values) patternLabels.Add(p.Label);
+                    AddDesignRow("Patterns", patternLabels, required: false);
                     designRows.Children.Add(Small("A player whose REMARKS name a pattern (\"Jersey/Sando\") gets that pattern's pages.",
                         Theme.Muted, new Thickness(0, 0, 0, 4)));
                 }
@@ -641,7 +641,7 @@ namespace Ralnolia
 
         private UIElement BuildMigration()
         {
-            migrationCard = new Card("⇄", "Layout Migration", recommended: true);
+            migrationCard = new Card("⇄", "Layout Migration", collapsible: true);
             migrationCard.SetHint("Put the design from the FINAL page on every size's patterns.");
             StackPanel body = migrationCard.Body;
             body.Children.Add(Small(
@@ -872,7 +872,7 @@ namespace Ralnolia
 
         private UIElement BuildRoster()
         {
-            rosterCard = new Card("2", "Roster", recommended: false);
+            rosterCard = new Card("2", "Roster", collapsible: false);
             rosterCard.SetPill("Empty", Tone.Neutral);
             StackPanel body = rosterCard.Body;
 
@@ -993,7 +993,7 @@ namespace Ralnolia
 
         private UIElement BuildOptions()
         {
-            optionsCard = new Card("3", "Options", recommended: false);
+            optionsCard = new Card("3", "Options", collapsible: false);
             StackPanel body = optionsCard.Body;
 
             // Printer summary with the "change" shortcut.
@@ -1049,7 +1049,7 @@ namespace Ralnolia
 
         private UIElement BuildPreview()
         {
-            previewCard = new Card("4", "Layout preview", recommended: false);
+            previewCard = new Card("4", "Layout preview", collapsible: false);
             StackPanel body = previewCard.Body;
             previewSummary = Small("Paste a roster, then click Preview layout. Nothing in your file changes.", Theme.Muted,
                 new Thickness(0, 0, 0, 8));
@@ -1088,7 +1088,7 @@ namespace Ralnolia
 
         private UIElement BuildExport()
         {
-            exportCard = new Card("5", "Export", recommended: false);
+            exportCard = new Card("5", "Export", collapsible: false);
             exportCard.SetPill("Preview first", Tone.Neutral);
             exportText = Small("Builds the PRINT pages from the preview, fills every name, number and DEP number, and saves the print files, the job sheet and the job list (CSV) in the job folder. The shirts count on your plan.",
                 Theme.Muted, new Thickness(0, 0, 0, 8));
