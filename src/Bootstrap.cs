@@ -25,12 +25,12 @@ namespace Ralnolia {
 
         private static Assembly OnResolve(object sender, ResolveEventArgs e) {
             AssemblyName name = new AssemblyName(e.Name);
-            string short_name = name.Name;
+            string shortName = name.Name;
             // Any other assembly gets null, leaving its resolution to the runtime's normal failure
             // path.
-            if (!string.Equals(short_name, "BouncyCastle.Cryptography", StringComparison.OrdinalIgnoreCase)) return null;
+            if (!string.Equals(shortName, "BouncyCastle.Cryptography", StringComparison.OrdinalIgnoreCase)) return null;
 
-            string candidate = Path.Combine(Folder, short_name + ".dll");
+            string candidate = Path.Combine(Folder, shortName + ".dll");
             return File.Exists(candidate) ? Assembly.LoadFrom(candidate) : null;
         }
     }
