@@ -1180,7 +1180,7 @@ namespace Ralnolia
                 updateBanner.Visibility = Visibility.Visible;
                 footerUpdate.Inlines.Clear();
                 Hyperlink link = new Hyperlink(new Run("Update to " + info.VersionText + " now")) { Foreground = Theme.Bronze, FontWeight = FontWeights.Bold };
-                link.Click += (s2, e2) => StartUpdate();
+                link.Click += (s, e) => StartUpdate();
                 footerUpdate.Inlines.Add(link);
                 footerUpdate.Visibility = Visibility.Visible;
                 if (!quiet)
